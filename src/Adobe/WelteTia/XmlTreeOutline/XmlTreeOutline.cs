@@ -269,7 +269,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
 
             if (string.IsNullOrEmpty(node.DisplayText))
             {
-                string nodeText = (Editor as XmlEditor).Document.CurrentSnapshot.GetText(LineTerminator.CarriageReturnNewline).Substring(insertOffset);
+                string nodeText = (Editor as XmlEditor).Document.CurrentSnapshot.GetText(LineTerminator.Newline).Substring(insertOffset);
                 if (!string.IsNullOrEmpty(nodeText))
                 {
                     if (node.Type == XmlNodeType.Element)

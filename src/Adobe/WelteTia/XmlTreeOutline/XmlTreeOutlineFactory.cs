@@ -198,7 +198,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
             }
         }
         public bool HasAttributes { get; set; }
-        public TreeOutlineNode Parent { get; set; }
+        public TreeOutlineNode Parent { get { return _parent; } set { _parent = value; } }
 
         public bool HasChildren
         {
