@@ -44,7 +44,7 @@ namespace ActiproSoftware.Text.Implementation
             set
             {
                 language = value;
-                ParseData = language != null ? language.Parse(CurrentSnapshot) : null;
+                ParseCurrentText();
             }
         }
 
@@ -103,11 +103,16 @@ namespace ActiproSoftware.Text.Implementation
         internal void SetCurrentText(string text)
         {
             CurrentSnapshot = new TextSnapshot(this, text);
-            ParseData = language != null ? language.Parse(CurrentSnapshot) : null;
+            ParseCurrentText();
             if (TextChanged != null)
             {
                 TextChanged(this, EventArgs.Empty);
             }
+        }
+
+        private void ParseCurrentText()
+        {
+            ParseData = language != null ? language.Parse(CurrentSnapshot) : null;
         }
     }
 
