@@ -581,6 +581,10 @@ namespace Adobe.WelteTia.XmlTreeOutline
         {
             if (this.treeOutlineController != null)
             {
+                // The binding updates only on LostFocus, which comes after this handler; the typed
+                // text is pushed now, while syncing is still off, so the Value setter writes it
+                // into the editor.
+                (sender as TextBox).GetBindingExpression(TextBox.TextProperty).UpdateSource();
                 this.treeOutlineController.shouldSyncToEditor = true;
                 // A sync that was skipped while editing is run now if the editor became dirty in
                 // the meantime.
