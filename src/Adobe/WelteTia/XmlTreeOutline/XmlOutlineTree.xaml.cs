@@ -145,6 +145,10 @@ namespace Adobe.WelteTia.XmlTreeOutline
                 catch (Exception e)
                 {
                     string eMessage = e.Message;
+                    // After a switch of editor the tree must not keep showing the previous
+                    // editor's model: it shows this controller's old model, or nothing.
+                    if (this.treeView.DataContext != treeOutlineController.TreeViewModel && this.treeView.DataContext != treeOutlineController.TreeViewSearchModel)
+                        this.treeView.DataContext = treeOutlineController.TreeViewModel;
                     return;
                 }
                 TreeOutlineViewModel treeViewModel = new XmlOutlineTreeViewModel(rootOutlineNode);

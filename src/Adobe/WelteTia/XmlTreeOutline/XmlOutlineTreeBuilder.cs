@@ -38,8 +38,8 @@ namespace Adobe.WelteTia.XmlTreeOutline
             return treeNode;
         }
         /// <summary>
-        /// Root and walker are reset on every call, so each build starts from a fresh root whose
-        /// offsets span the whole AST.
+        /// Root, walker and the skip flag are reset on every call, so each build starts from a fresh
+        /// root whose offsets span the whole AST.
         /// </summary>
         public XmlOutlineTreeNode CreateXmlOutlineTreeFromAst(IAstNode astNode, XmlEditor xEditor)
         {
@@ -55,6 +55,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
 
             this.Root = root;
             walker = root;
+            startAddingNodes = false;
 
             // process children of CompilationUnit to build Tree
             processNode(astNode);

@@ -434,8 +434,9 @@ namespace Adobe.WelteTia.XmlTreeOutline
                 if (action == DragDropAction.Copy)
                 {
                     ReplaceTextInTextChange(textChange, targetItem.OpenTagEndOffset, 0, text);
-                    // now add the source node to the target node own children collection
-                    targetItem.Children.Add(sourceItem);
+                    // now add a duplicate of the source node to the target node own children
+                    // collection; the source node stays under its own parent
+                    targetItem.Children.Add(TreeOutlineFactory.CreateTreeOutlineNodeDuplicateWithoutChildren(this, sourceItem, targetItem));
                 }
                 else
                 {
@@ -813,6 +814,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
                 popup.StaysOpen = false;
                 popup.IsOpen = true;
                 popup.Closed += (myImpl as FMPopupMenuHandlerImpl).OnPopupClosed;
+                popup.Closed += (sender, e) => hwndSrc.Dispose();
             }
             catch (Exception ex)
             {
