@@ -257,12 +257,12 @@ namespace Adobe.WelteTia.XmlTreeOutline
                         // First Child Element is START TAG.
 
                         // create tree node
-                        IAstNode elementNode = elementAstNode.Children[0]; // should be the StartTag
+                        IAstNode startTagNode = elementAstNode.Children[0]; // should be the StartTag
                         // Offsets cover the whole element, both tags included. The name comes from
                         // the first child's Value.
                         XmlOutlineTreeNode treeNode = new XmlOutlineTreeNode(treeOutlineController)
                         {
-                            Value = elementNode.Value,
+                            Value = startTagNode.Value,
                             StartOffset = (int)elementAstNode.StartOffset,
                             EndOffset = (int)elementAstNode.EndOffset
                         };
@@ -388,24 +388,24 @@ namespace Adobe.WelteTia.XmlTreeOutline
             if (String.IsNullOrWhiteSpace(text))
                 return null;
 
-            int CR = text.IndexOf('\n');
-            int LF = text.IndexOf('\r');
+            int LF = text.IndexOf('\n');
+            int CR = text.IndexOf('\r');
             bool isMultiLine = false;
-            if (CR != -1 || LF != -1)
+            if (LF != -1 || CR != -1)
             {
-                if (CR != -1 && LF != -1)
+                if (LF != -1 && CR != -1)
                 {
-                    text = text.Remove(Math.Min(CR, LF));
+                    text = text.Remove(Math.Min(LF, CR));
                     isMultiLine = true;
                 }
-                else if (CR != -1)
+                else if (LF != -1)
                 {
-                    text = text.Remove(CR);
+                    text = text.Remove(LF);
                     isMultiLine = true;
                 }
                 else
                 {
-                    text = text.Remove(LF);
+                    text = text.Remove(CR);
                     isMultiLine = true;
                 }
             }
@@ -428,8 +428,8 @@ namespace Adobe.WelteTia.XmlTreeOutline
         /// </summary>
         private void addTextNode(int startOffset, int endOffset)
         {
-            string _DisplayText = getDisplayTextForNode(startOffset, endOffset);
-            if (string.IsNullOrEmpty(_DisplayText))
+            string displayText = getDisplayTextForNode(startOffset, endOffset);
+            if (string.IsNullOrEmpty(displayText))
             {
                 return;
             }
@@ -439,7 +439,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
                 StartOffset = (int)startOffset,
                 EndOffset = (int)endOffset,
                 Type = XmlNodeType.Text,
-                DisplayText = _DisplayText,
+                DisplayText = displayText,
                 DisplayTextStartOffset = (int)startOffset
             };
             addNode(treeNode);

@@ -286,11 +286,11 @@ namespace Adobe.WelteTia.XmlTreeOutline
         /// treeNode is assigned after Name and Value. While it is still null, setting Value writes
         /// nothing into the editor.
         /// </summary>
-        public XmlOutlineAttribute(string _name, string _value, TreeOutlineNode _treeNode, int startOffset, int endOffset) // startOffset & endOffset for the whole Attr Node a.k.a NameValue
+        public XmlOutlineAttribute(string attrName, string attrVal, TreeOutlineNode treeNode, int startOffset, int endOffset) // startOffset & endOffset for the whole Attr Node a.k.a NameValue
         {
-            this.Name = _name;
-            this.Value = _value;
-            this.treeNode = _treeNode;
+            this.Name = attrName;
+            this.Value = attrVal;
+            this.treeNode = treeNode;
             StartOffset = startOffset;
             EndOffset = endOffset;
         }
