@@ -142,9 +142,8 @@ namespace Adobe.WelteTia.XmlTreeOutline
                     // the next sync tries again.
                     rootOutlineNode = builder.CreateTreeOutline();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string eMessage = e.Message;
                     // After a switch of editor the tree must not keep showing the previous
                     // editor's model: it shows this controller's old model, or nothing.
                     if (this.treeView.DataContext != treeOutlineController.TreeViewModel && this.treeView.DataContext != treeOutlineController.TreeViewSearchModel)
@@ -323,7 +322,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
                     {
                         if (this.treeOutlineController.ChangeTreeViewSelection())
                         {
-                            (this.treeOutlineController as XmlOutlineTreeController).EnableEditorViewSelectionChange(false);
+                            this.treeOutlineController.EnableEditorViewSelectionChange(false);
                             if (nearestNode.IsSelected == false)
                             {
                                 nearestNode.IsSelected = true;
@@ -443,12 +442,12 @@ namespace Adobe.WelteTia.XmlTreeOutline
         {
             // Requests are swallowed unless a selection just allowed one; otherwise the tree would
             // scroll on its own during rebuilds and edits.
-            if (!((XmlOutlineTreeController)this.treeOutlineController).BringToViewRequestAllowed())
+            if (!this.treeOutlineController.BringToViewRequestAllowed())
             {
                 e.Handled = true;
                 return;
             }
-            ((XmlOutlineTreeController)this.treeOutlineController).EnableBringToViewRequest(false);
+            this.treeOutlineController.EnableBringToViewRequest(false);
         }
 
 
@@ -468,16 +467,16 @@ namespace Adobe.WelteTia.XmlTreeOutline
                     XmlOutlineTreeNode tvNode = tvItem.DataContext as XmlOutlineTreeNode;
                     if (tvNode != null)
                     {
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsUndoCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsUndoCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsRedoCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsRedoCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsCutCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsCutCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsCopyCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsCopyCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsInsertBeforeCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsInsertBeforeCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsInsertAfterCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsInsertAfterCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsPasteCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsPasteCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsPasteBeforeCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsPasteBeforeCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsPasteAfterCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsPasteAfterCommandEnabled();
-                        ((tvNode.treeOutlineController as XmlOutlineTreeController).TreeViewModel as XmlOutlineTreeViewModel).IsDeleteCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsDeleteCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsUndoCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsUndoCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsRedoCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsRedoCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsCutCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsCutCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsCopyCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsCopyCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsInsertBeforeCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsInsertBeforeCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsInsertAfterCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsInsertAfterCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsPasteCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsPasteCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsPasteBeforeCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsPasteBeforeCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsPasteAfterCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsPasteAfterCommandEnabled();
+                        (tvNode.treeOutlineController.TreeViewModel as XmlOutlineTreeViewModel).IsDeleteCommandEnabled = (this.treeOutlineController as XmlOutlineTreeController).IsDeleteCommandEnabled();
                     }
                 }
                 catch (Exception ex)
@@ -685,7 +684,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
                                         // continue-drag handler cancels any drag while it is
                                         // false.
                                         this._continueDragDrop = true;
-                                        DataObject data = new DataObject("DataFormat", node as TreeOutlineNode);
+                                        DataObject data = new DataObject("DataFormat", node);
                                         DragDrop.DoDragDrop(this.treeView, data, DragDropEffects.Copy | DragDropEffects.Move);
                                     }
                                     catch (Exception ex)
@@ -912,9 +911,8 @@ namespace Adobe.WelteTia.XmlTreeOutline
                 string strMenu = menu.Name.ToString();
                 TreeView_ContextMenu_ExecuteMenuCommand(strMenu);
             }
-            catch(Exception ex)
+            catch(Exception)
             {
-                string ignore = ex.Message;
             }
         }
 
@@ -1197,7 +1195,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
                 // The search box is looked up by name from the button's parent grid, so both must
                 // stay in the same grid.
                 Grid parentGrid = (sender as Button).Parent as Grid;
-                TextBox searchBox = (TextBox)(parentGrid.FindName("SearchTextBox") as TextBox);
+                TextBox searchBox = parentGrid.FindName("SearchTextBox") as TextBox;
                 searchBox.Clear();
             }
             catch (Exception ex)
@@ -1211,7 +1209,7 @@ namespace Adobe.WelteTia.XmlTreeOutline
             try
             {
                 Button btn = sender as Button;
-                TreeViewItem tvItem = (TreeViewItem)GetNearestContainer(btn);
+                TreeViewItem tvItem = GetNearestContainer(btn);
                 if (tvItem != null)
                 {
                     var tvNode = tvItem.DataContext as TreeOutlineNode;

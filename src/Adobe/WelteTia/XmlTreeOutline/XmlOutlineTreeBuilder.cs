@@ -436,11 +436,11 @@ namespace Adobe.WelteTia.XmlTreeOutline
 
             XmlOutlineTreeNode treeNode = new XmlOutlineTreeNode(treeOutlineController)
             {
-                StartOffset = (int)startOffset,
-                EndOffset = (int)endOffset,
+                StartOffset = startOffset,
+                EndOffset = endOffset,
                 Type = XmlNodeType.Text,
                 DisplayText = displayText,
-                DisplayTextStartOffset = (int)startOffset
+                DisplayTextStartOffset = startOffset
             };
             addNode(treeNode);
         }
@@ -459,7 +459,6 @@ namespace Adobe.WelteTia.XmlTreeOutline
                     return;
                 }
             }
-            string tempStr = newNode.ToString();
             newNode.Parent = walker; // set the walker as new Node's Parent
             walker.Children.Add(newNode); //add newNode as walker's children
         }
